@@ -2286,6 +2286,7 @@ namespace FirmwareDownloader
             flash_pin = comboBoxFlashPin.SelectedIndex;
             erase_flash_offset = textBoxEraseOffset.Text;
             erase_flash_length = textBoxEraseLength.Text;
+            connect_timeout = cbConnectTimeout.Text;
             interval = cbInterval.Text;
 
             bool verify_chk = true;
@@ -2880,7 +2881,7 @@ namespace FirmwareDownloader
             serialPort = new SerialPort(port_name, Convert.ToInt32 (baudrate_str), parity_table[parity_idx], 8, StopBits.One);
             serialPort.ReadTimeout = serial_timeout;
             serialPort.WriteTimeout = serial_timeout;
-            if (parity_idx == 1)
+            if (handshake_idx == 1)
             {
                 serialPort.Handshake = Handshake.RequestToSend;
             }
