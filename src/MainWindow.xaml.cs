@@ -1537,6 +1537,7 @@ namespace FirmwareDownloader
                     int ret1 = connection_start();
                     if (ret1 != 0)
                     {
+                        e.Result = -1;
                         return;
                     }
                 }
