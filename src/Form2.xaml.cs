@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 using System.Globalization;
 using System.Windows;
@@ -73,10 +72,7 @@ namespace FirmwareDownloader
             if (byte.TryParse(box.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value))
             {
                 memory[index] = value;
-                if (parent_form != null)
-                {
-                    parent_form.updateSystemDataOnUI();
-                }
+                parent_form.updateSystemDataOnUI();
             }
             box.Text = memory[index].ToString("X2");
         }
