@@ -1821,6 +1821,7 @@ namespace FirmwareDownloader
             catch (Exception exc)
             {
                 DebugMessage(exc.Message);
+                e.Result = -1;
                 if(is_flash_unlock)
                 {
                     is_flash_unlock = false;
@@ -5190,6 +5191,7 @@ namespace FirmwareDownloader
         /// </summary>
         private void BtFlashCheck_Click(object sender, RoutedEventArgs e)
         {
+            is_cancel_download = false;
             is_flash_unlock = true;
             is_reset = false;
 
@@ -5270,6 +5272,7 @@ namespace FirmwareDownloader
         /// </summary>
         private void BtResetFlash_Click(object sender, RoutedEventArgs e)
         {
+            is_cancel_download = false;
             is_flash_unlock = true;
             is_reset = true;
 
