@@ -469,10 +469,10 @@ namespace FirmwareDownloader {
             return true;
         }
         
-        private static void AddDevice(MainWindow window, string port, string defaultPath) {
+        private static bool AddDevice(MainWindow window, string port, string defaultPath) {
             if (!window.CMD_checkcom_available(port)) {
                 Console.WriteLine("    Err: the com port is not available.");
-                return;
+                return false;
             }
             window.CMD_textfile_update(port, defaultPath, 36);
             string portPath = PortSettingPath(port);
@@ -489,6 +489,7 @@ namespace FirmwareDownloader {
                 Console.WriteLine("    " + port.ToUpper() + " setting file " + portPath + " is already existing.");
             }
             Console.WriteLine("    Device added: {0}", window.CMD_textfile_read(defaultPath, 36));
+            return true;
         }
         
         private static bool RunShow(MainWindow window, string[] args, string defaultPath) {
@@ -632,8 +633,7 @@ namespace FirmwareDownloader {
             } else if (args.Length > 2 && IsPortArgument(args[1])) {
                 args[1] = args[1].ToUpper();
                 string portPath = PortSettingPath(args[1]);
-                AddDevice(window, args[1], defaultPath);
-                if (!ApplyDownloadOptions(window, args, portPath)) {
+                if (!AddDevice(window, args[1], defaultPath) || !ApplyDownloadOptions(window, args, portPath)) {
                     return false;
                 }
                 Download(window, portPath, true);

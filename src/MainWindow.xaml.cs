@@ -4475,6 +4475,7 @@ namespace FirmwareDownloader
                         e.Result = -1;
                         return;
                     }
+                    is_download_complete = true;
                     if (is_verify == true)
                     {
                         Console.WriteLine("    Hash checking");
@@ -4993,6 +4994,7 @@ namespace FirmwareDownloader
                 else if ((download_mode == 2) || (download_mode == 3))
                 {
                     Console.WriteLine("    Reset flash failed: \nPlease make sure the chip is in download mode.");
+                    CMD_if_downloadable = 0;
                 }
                 else
                 {
