@@ -3655,6 +3655,16 @@ namespace FirmwareDownloader
             }
             return true;
         }
+        /// <summary>
+        /// Where Generate places a ticked Bin: its hex offset, or prev_end (the end of the previous
+        /// ticked Bin) when the box is empty, since concat_image then appends the binary directly.
+        /// </summary>
+        private long bin_start(string offset, long prev_end)
+        {
+            if (offset == "")
+                return prev_end;
+            return Convert.ToUInt32(offset, 16);
+        }
         private void buttonGenerate_Click(object sender, EventArgs e)
         {
             SaveFileDialog fd = new SaveFileDialog();
@@ -3713,6 +3723,16 @@ namespace FirmwareDownloader
                     MessageBox.Show("Bin10 file doesn't exist!");
                     return;
                 }
+                CheckBox[] bin_checks = { checkBoxBin1, checkBoxBin2, checkBoxBin3, checkBoxBin4, checkBoxBin5, checkBoxBin6, checkBoxBin7, checkBoxBin8, checkBoxBin9, checkBoxBin10 };
+                TextBox[] bin_offsets = { textBoxOffset1, textBoxOffset2, textBoxOffset3, textBoxOffset4, textBoxOffset5, textBoxOffset6, textBoxOffset7, textBoxOffset8, textBoxOffset9, textBoxOffset10 };
+                for (int i = 0; i < 10; i++)
+                {
+                    if (bin_checks[i].IsChecked == true && !flash_addr_validate(bin_offsets[i].Text))
+                    {
+                        MessageBox.Show("Bin" + (i + 1) + " offset is not a valid hex address!");
+                        return;
+                    }
+                }
                 switch (comboBoxFlashSize.SelectedIndex)
                 {
                     case 1: //32M
@@ -3741,98 +3761,98 @@ namespace FirmwareDownloader
                 if (checkBoxBin1.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin1.Text);
-                    flash_offset = Convert.ToUInt32(textBoxOffset1.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset1.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin2.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin2.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset2.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset2.Text, flash_offset))
                     {
                         MessageBox.Show("Bin2 overlapped by previous bin!");
                         return;
                     }
 
-                    flash_offset = Convert.ToUInt32(textBoxOffset2.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset2.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin3.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin3.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset3.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset3.Text, flash_offset))
                     {
                         MessageBox.Show("Bin3 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset3.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset3.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin4.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin4.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset4.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset4.Text, flash_offset))
                     {
                         MessageBox.Show("Bin4 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset4.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset4.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin5.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin5.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset5.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset5.Text, flash_offset))
                     {
                         MessageBox.Show("Bin5 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset5.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset5.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin6.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin6.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset6.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset6.Text, flash_offset))
                     {
                         MessageBox.Show("Bin6 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset6.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset6.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin7.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin7.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset7.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset7.Text, flash_offset))
                     {
                         MessageBox.Show("Bin7 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset7.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset7.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin8.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin8.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset8.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset8.Text, flash_offset))
                     {
                         MessageBox.Show("Bin8 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset8.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset8.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin9.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin9.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset9.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset9.Text, flash_offset))
                     {
                         MessageBox.Show("Bin9 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset9.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset9.Text, flash_offset) + info.Length;
                 }
                 if (checkBoxBin10.IsChecked == true)
                 {
                     FileInfo info = new FileInfo(textBoxBin10.Text);
-                    if (flash_offset > Convert.ToUInt32(textBoxOffset10.Text, 16))
+                    if (flash_offset > bin_start(textBoxOffset10.Text, flash_offset))
                     {
                         MessageBox.Show("Bin10 overlapped by previous bin!");
                         return;
                     }
-                    flash_offset = Convert.ToUInt32(textBoxOffset10.Text, 16) + info.Length;
+                    flash_offset = bin_start(textBoxOffset10.Text, flash_offset) + info.Length;
                 }
                 // The image end is measured against the selected size. For example, ending at
                 // 0x210000 with 2 MB selected is rejected.
