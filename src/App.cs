@@ -695,7 +695,7 @@ namespace FirmwareDownloader {
         /// otherwise.
         /// </summary>
         private static void WaitForCompletion(MainWindow window, string failureMessage, bool showProgress, bool clampProgress) {
-            int lastProgress = -1;
+            double lastProgress = -1;
             while (window.CMD_count <= 100d) {
                 if (window.CMD_if_downloadable == 0) {
                     if (failureMessage != null) {
@@ -707,9 +707,6 @@ namespace FirmwareDownloader {
                     break;
                 }
                 Thread.Sleep(50);
-                // lastProgress holds the truncated count, so a fractional count such as 42.5 never
-                // equals 42. It is then reprinted on every poll until the count changes to a whole
-                // number.
                 if (showProgress && lastProgress != window.CMD_count) {
                     // The count can pass 100 between the loop test and this print; clamping makes
                     // the last line read 100 instead of, say, 100.4.
@@ -718,7 +715,7 @@ namespace FirmwareDownloader {
                     } else {
                         Console.WriteLine("    Downloading --- %{0}", window.CMD_count);
                     }
-                    lastProgress = (int)window.CMD_count;
+                    lastProgress = window.CMD_count;
                 }
             }
         }

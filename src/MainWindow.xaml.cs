@@ -1503,7 +1503,8 @@ namespace FirmwareDownloader
                     {
                         serialPort.Close();
                         syncUARTstatus();
-                        buttonDownload.IsEnabled = true;
+                        e.Result = -1;
+                        this.Dispatcher.Invoke((Action)(() => buttonDownload.IsEnabled = true));
                         ShowResult(false);
                         is_erasing = false;
                         return;
@@ -1534,6 +1535,12 @@ namespace FirmwareDownloader
                     // The flashloader replaces the ROM loader, so the link has to be negotiated
                     // again before the image is sent.
                     ret = PG_progress("Floader", address_hs, 0, 0, false);
+                    if (ret < 0)
+                    {
+                        DebugMessage("PG error: \nAbort downloading");
+                        e.Result = -1;
+                        return;
+                    }
                     int ret1 = connection_start();
                     if (ret1 != 0)
                     {
@@ -1761,6 +1768,7 @@ namespace FirmwareDownloader
                         DebugMessage("Disconnect error");
                         serialPort.Close();
                         syncUARTstatus();
+                        e.Result = -1;
                         ShowResult(false);
                         is_flash_unlock = false;
                         return;
@@ -1966,6 +1974,12 @@ namespace FirmwareDownloader
 
         private void syncUARTstatus()
         {
+            // Workers call this too, and comboBoxPort can only be read on the UI thread.
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.BeginInvoke(new Action(syncUARTstatus));
+                return;
+            }
             if (serialPort.IsOpen == false)
             {
                 is_console_on = false;
@@ -2219,6 +2233,7 @@ namespace FirmwareDownloader
                 catch (Exception exc)
                 {
                     DebugMessage(exc.ToString());
+                    verify = false;
                     return verify;
                 }
 
@@ -2479,7 +2494,7 @@ namespace FirmwareDownloader
                 DebugMessage("Disconnect error");
                 serialPort.Close();
                 syncUARTstatus();
-                buttonRead.IsEnabled = true;
+                this.Dispatcher.Invoke((Action)(() => buttonRead.IsEnabled = true));
                 ShowResult(false);
             }
             else
@@ -2550,7 +2565,7 @@ namespace FirmwareDownloader
                 }
 
                 string back_str = Encoding.ASCII.GetString(sectors_buff);
-                if ((sectors_buff[4] == 0x4f) || (sectors_buff[5] == 0x4b))
+                if ((sectors_buff[4] == 0x4f) && (sectors_buff[5] == 0x4b))
                 {
                     string command = "DW " + offset_bit + " " + length_bit + "\n";
                     serialPort.Write(command);
@@ -2990,9 +3005,9 @@ namespace FirmwareDownloader
 
 
                 writer.WriteStartElement("download_setting");
-                // The detected mode is saved, not the earlier setting. A session that detected
-                // mode 4 therefore keeps forcing the flashloader on the next run.
-                writer.WriteElementString("download_mode", download_mode.ToString());
+                // The setting read at start is saved back, so a forced flashloader mode (4) is kept
+                // even when this session never connected.
+                writer.WriteElementString("download_mode", download_mode_setting.ToString());
                 writer.WriteElementString("connect_timeout_idx", cbConnectTimeout.SelectedIndex.ToString());
                 writer.WriteElementString("interval_idx", cbInterval.SelectedIndex.ToString());
                 writer.WriteEndElement();
@@ -4307,10 +4322,16 @@ namespace FirmwareDownloader
                 if ((download_mode == 4) && (mode_sel != 5))
                 {
                     ret = PG_progress("Floader", address_hs, 0, 0, true);
+                    if (ret < 0)
+                    {
+                        Console.WriteLine("    PG error: \nAbort downloading");
+                        e.Result = -1;
+                        return;
+                    }
                     int ret1 = CMD_connection_start();
                     if (ret1 != 0)
                     {
-
+                        e.Result = -1;
                         return;
                     }
                 }
