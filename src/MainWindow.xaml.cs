@@ -273,7 +273,7 @@ namespace FirmwareDownloader
                 byte[] chunk = null;
                 var len_round = 0;
                 var left_len = 0;
-                var sha512 = new SHA256Managed();
+                var sha256 = new SHA256Managed();
                 FileInfo info;
 
                 if (is_cmd)
@@ -294,7 +294,7 @@ namespace FirmwareDownloader
                 fs.Close();
 
 
-                var hash = sha512.ComputeHash(buffer);
+                var hash = sha256.ComputeHash(buffer);
                 hash_hs = hash;
                 textBoxSHA256.Text = BitConverter.ToString(hash).Replace("-", "");
 
@@ -350,7 +350,7 @@ namespace FirmwareDownloader
 
 
                         chunk = buffer.Take(len_round).ToArray();
-                        hash_partition_table = sha512.ComputeHash(chunk);
+                        hash_partition_table = sha256.ComputeHash(chunk);
                         str_hash_partition_table = BitConverter.ToString(hash_partition_table).Replace("-", "");
 
                         image_len_left -= len_round;
@@ -384,7 +384,7 @@ namespace FirmwareDownloader
                             // image_len - image_len_left is the byte position in the file where
                             // this region starts.
                             chunk = buffer.Skip(System.Convert.ToInt32(image_len - image_len_left)).Take(len_round).ToArray();
-                            hash_system_data = sha512.ComputeHash(chunk);
+                            hash_system_data = sha256.ComputeHash(chunk);
                             str_hash_system_data = BitConverter.ToString(hash_system_data).Replace("-", "");
                         }
                         image_len_left -= len_round;
@@ -412,7 +412,7 @@ namespace FirmwareDownloader
                         if (is_skip_wifi_cal == false)
                         {
                             chunk = buffer.Skip(System.Convert.ToInt32(image_len - image_len_left)).Take(len_round).ToArray();
-                            hash_calibration_data = sha512.ComputeHash(chunk);
+                            hash_calibration_data = sha256.ComputeHash(chunk);
                             str_hash_calibration_data = BitConverter.ToString(hash_calibration_data).Replace("-", "");
                         }
                         image_len_left -= len_round;
@@ -427,7 +427,7 @@ namespace FirmwareDownloader
                     // Whatever lies beyond 0x3000 is hashed as one piece. This matches the single
                     // final PG_progress call in the download worker.
                     chunk = buffer.Skip(System.Convert.ToInt32(image_len - image_len_left)).Take(System.Convert.ToInt32(image_len_left)).ToArray();
-                    hash_others = sha512.ComputeHash(chunk);
+                    hash_others = sha256.ComputeHash(chunk);
                     str_hash_others = BitConverter.ToString(hash_others).Replace("-", "");
                 }
 
@@ -2217,8 +2217,8 @@ namespace FirmwareDownloader
                     {
                         file_ff[i] = 0xFF;
                     }
-                    var sha512 = new SHA256Managed();
-                    var hash = sha512.ComputeHash(file_ff);
+                    var sha256 = new SHA256Managed();
+                    var hash = sha256.ComputeHash(file_ff);
                     hash_ff = hash;
                     DebugMessage("Hash checking");
                     Console.WriteLine("    Hash checking");
@@ -2271,8 +2271,8 @@ namespace FirmwareDownloader
                 {
                     file_ff[i] = 0xFF;
                 }
-                var sha512 = new SHA256Managed();
-                var hash = sha512.ComputeHash(file_ff);
+                var sha256 = new SHA256Managed();
+                var hash = sha256.ComputeHash(file_ff);
                 hash_ff = hash;
 
                 DebugMessage("Hash checking");
