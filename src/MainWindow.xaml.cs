@@ -5426,15 +5426,15 @@ namespace FirmwareDownloader
         /// right clicks on the Length label show the Read button. Clicking the Mode label hides it
         /// again and resets both counters.
         /// </summary>
-        int count1 = 0;
-        int count2 = 0;
-        bool flag1 = false, flag2 = false;
+        int offset_click_count = 0;
+        int length_click_count = 0;
+        bool is_offset_unlocked = false, is_length_unlocked = false;
         private void textEraseMode_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            count1 = 0;
-            count2 = 0;
-            flag1 = false;
-            flag2 = false;
+            offset_click_count = 0;
+            length_click_count = 0;
+            is_offset_unlocked = false;
+            is_length_unlocked = false;
             buttonRead.Visibility = Visibility.Hidden;
         }
 
@@ -5442,12 +5442,12 @@ namespace FirmwareDownloader
         {
             if (e.RightButton == MouseButtonState.Pressed)
             {
-                count2++;
-                if (count2 == 4)
+                length_click_count++;
+                if (length_click_count == 4)
                 {
-                    flag2 = true;
+                    is_length_unlocked = true;
                 }
-                if (flag1 && flag2)
+                if (is_offset_unlocked && is_length_unlocked)
                 {
                     buttonRead.Visibility = Visibility.Visible;
                 }
@@ -5458,10 +5458,10 @@ namespace FirmwareDownloader
         {
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                count1++;
-                if (count1 == 3)
+                offset_click_count++;
+                if (offset_click_count == 3)
                 {
-                    flag1 = true;
+                    is_offset_unlocked = true;
                 }
             }
         }
