@@ -827,20 +827,20 @@ namespace FirmwareDownloader
         private int PG_progress(string filename, string ram_address, int pg_offset, int pg_length, bool is_cmd)
         {
             byte[] buf = new byte[16];
-            int a_idx = 0;
+            int pg_command_ret = 0;
 
             // "Floader" is a sentinel filename. It selects the boot command and the flashloader
             // file shipped under "flash reset" instead of a user image.
             if (filename == "Floader")
             {
-                a_idx = HandlePGcommand(5, ram_address);
+                pg_command_ret = HandlePGcommand(5, ram_address);
             }
             else
             {
-                a_idx = HandlePGcommand(mode_sel, ram_address);
+                pg_command_ret = HandlePGcommand(mode_sel, ram_address);
             }
 
-            if (a_idx != 0)
+            if (pg_command_ret != 0)
             {
                 DebugMessage("PG command: fail, send fail or address not set");
                 return -1;
@@ -2109,15 +2109,15 @@ namespace FirmwareDownloader
             {
                 // In modes 2 and 3 the shell echoes the command first, so command.Length + 8 bytes
                 // are read and the reply is checked just after the echo.
-                int a_idx;
+                int echo_len;
 
                 if (erase_mode == 0)
                 {
-                    a_idx = command.Length;
+                    echo_len = command.Length;
                     byte[] erase_8735_buff = new byte[64];
                     try
                     {
-                        serial_block_read(erase_8735_buff, a_idx + 8);
+                        serial_block_read(erase_8735_buff, echo_len + 8);
                     }
                     catch (TimeoutException exc)
                     {
@@ -2125,7 +2125,7 @@ namespace FirmwareDownloader
                         serialPort.ReadTimeout = 2000;
                         return -1;
                     }
-                    if (((erase_8735_buff[a_idx + 1] != 0x24) || (erase_8735_buff[a_idx + 2] != 0x38) || (erase_8735_buff[a_idx + 3] != 0x37) || (erase_8735_buff[a_idx + 4] != 0x31) || (erase_8735_buff[a_idx + 5] != 0x30) || (erase_8735_buff[a_idx + 6] != 0x63) || (erase_8735_buff[a_idx + 7] != 0x3e)) && ((erase_8735_buff[a_idx + 1] != 0x4f) || (erase_8735_buff[a_idx + 2] != 0x4b)))
+                    if (((erase_8735_buff[echo_len + 1] != 0x24) || (erase_8735_buff[echo_len + 2] != 0x38) || (erase_8735_buff[echo_len + 3] != 0x37) || (erase_8735_buff[echo_len + 4] != 0x31) || (erase_8735_buff[echo_len + 5] != 0x30) || (erase_8735_buff[echo_len + 6] != 0x63) || (erase_8735_buff[echo_len + 7] != 0x3e)) && ((erase_8735_buff[echo_len + 1] != 0x4f) || (erase_8735_buff[echo_len + 2] != 0x4b)))
                     {
                         DebugMessage("ERASE: ACK not correct");
                         serialPort.ReadTimeout = 2000;
@@ -2134,11 +2134,11 @@ namespace FirmwareDownloader
                 }
                 else if (erase_mode == 1)
                 {
-                    a_idx = command.Length;
+                    echo_len = command.Length;
                     byte[] erase_8735_buff = new byte[32];
                     try
                     {
-                        serial_block_read(erase_8735_buff, a_idx + 8);
+                        serial_block_read(erase_8735_buff, echo_len + 8);
                     }
                     catch (TimeoutException exc)
                     {
@@ -2146,7 +2146,7 @@ namespace FirmwareDownloader
                         serialPort.ReadTimeout = 2000;
                         return -1;
                     }
-                    if (((erase_8735_buff[a_idx + 1] != 0x24) || (erase_8735_buff[a_idx + 2] != 0x38) || (erase_8735_buff[a_idx + 3] != 0x37) || (erase_8735_buff[a_idx + 4] != 0x31) || (erase_8735_buff[a_idx + 5] != 0x30) || (erase_8735_buff[a_idx + 6] != 0x63) || (erase_8735_buff[a_idx + 7] != 0x3e)) && ((erase_8735_buff[a_idx + 1] != 0x4f) || (erase_8735_buff[a_idx + 2] != 0x4b)))
+                    if (((erase_8735_buff[echo_len + 1] != 0x24) || (erase_8735_buff[echo_len + 2] != 0x38) || (erase_8735_buff[echo_len + 3] != 0x37) || (erase_8735_buff[echo_len + 4] != 0x31) || (erase_8735_buff[echo_len + 5] != 0x30) || (erase_8735_buff[echo_len + 6] != 0x63) || (erase_8735_buff[echo_len + 7] != 0x3e)) && ((erase_8735_buff[echo_len + 1] != 0x4f) || (erase_8735_buff[echo_len + 2] != 0x4b)))
                     {
                         DebugMessage("ERASE: ACK not correct");
                         serialPort.ReadTimeout = 2000;
