@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using System.Management;
 using System.Diagnostics;
 using System.Xml;
-using System.Collections.Concurrent;
 
 
 namespace FirmwareDownloader
@@ -858,10 +857,10 @@ namespace FirmwareDownloader
                 if (is_cmd)
                     serialPort = new SerialPort(CMD_portName, System.Convert.ToInt32(CMD_textfile_read(CMD_setting_txtfilepath, 20)), parity_table[0], 8, StopBits.One);
                 else
-                    serialPort = new SerialPort(port_name, Convert.ToInt32(baudrate_str), parity_table[Convert.ToInt32(parity_idx)], 8, StopBits.One);
+                    serialPort = new SerialPort(port_name, Convert.ToInt32(baudrate_str), parity_table[parity_idx], 8, StopBits.One);
                 serialPort.ReadTimeout = serial_timeout;
                 serialPort.WriteTimeout = serial_timeout;
-                if (Convert.ToInt32(handshake_idx) == 1)
+                if (handshake_idx == 1)
                 {
                     serialPort.Handshake = Handshake.RequestToSend;
                 }
@@ -2564,7 +2563,6 @@ namespace FirmwareDownloader
                     return -1;
                 }
 
-                string back_str = Encoding.ASCII.GetString(sectors_buff);
                 if ((sectors_buff[4] == 0x4f) && (sectors_buff[5] == 0x4b))
                 {
                     string command = "DW " + offset_bit + " " + length_bit + "\n";
@@ -2576,7 +2574,6 @@ namespace FirmwareDownloader
                     return -1;
                 }
 
-                var Queue = new ConcurrentQueue<string>();
                 List<byte> dataList = new List<byte>();
                 // Sets how many 20 ms polling rounds to allow. A 4 KB read gets 40 rounds. A 64 KB
                 // read gets 16384 × 3 / 1024 × 4 = 192 rounds. Below 1 Mbaud the allowance is
@@ -2611,8 +2608,7 @@ namespace FirmwareDownloader
                                     // are hex data words.
                                     for (int j = 1; j < strArray[i].Length; j++)
                                     {
-                                        byte[] spitHexBytes = new byte[(strArray[i][j].Length) / 2];
-                                        spitHexBytes = HexStringToBytes(strArray[i][j]);
+                                        byte[] spitHexBytes = HexStringToBytes(strArray[i][j]);
                                         for (int n = 0; n < spitHexBytes.Length; n++)
                                             dataList.Add(spitHexBytes[n]);
                                         total_completed += spitHexBytes.Length;
@@ -2827,7 +2823,7 @@ namespace FirmwareDownloader
                     // For example, a 5 s timeout with a 2 s interval gives 3 attempts, and the
                     // last one waits only 5 % 2 = 1 s. With 2 s and 2 s there is exactly one
                     // attempt.
-                    bool check_again = ((((System.Convert.ToInt32(connect_timeout) % System.Convert.ToInt32(interval)) == 0) ? 0 : 1) != 0);
+                    bool check_again = (System.Convert.ToInt32(connect_timeout) % System.Convert.ToInt32(interval)) != 0;
                     if (check_again == false)
                     {
                         ping_times = System.Convert.ToInt32(connect_timeout) / System.Convert.ToInt32(interval);
@@ -3162,13 +3158,10 @@ namespace FirmwareDownloader
             }
             else
             {
-                int tmp_comboBoxFlashPin = (byte)(last_boot_idx & 0x1f);
-                int tmp_comboBoxFlashPort = (byte)((last_boot_idx & 0x20) >> 5);
-                int tmp_comboBoxLevel = (byte)((last_boot_idx & 0x80) >> 7);
                 checkOldOTAtrigger.IsChecked = true;
-                comboBoxPin.SelectedIndex = tmp_comboBoxFlashPin;
-                comboBoxFlashPort.SelectedIndex = tmp_comboBoxFlashPort;
-                comboBoxLevel.SelectedIndex = tmp_comboBoxLevel;
+                comboBoxPin.SelectedIndex = last_boot_idx & 0x1f;
+                comboBoxFlashPort.SelectedIndex = (last_boot_idx & 0x20) >> 5;
+                comboBoxLevel.SelectedIndex = (last_boot_idx & 0x80) >> 7;
             }
 
 
@@ -4176,7 +4169,7 @@ namespace FirmwareDownloader
                     serialPort.ReadTimeout = Convert.ToInt32(interval) * 1000;
                     int ping_times;
                     int ping_index = 0;
-                    bool check_again = ((((Convert.ToInt32(connect_timeout) % Convert.ToInt32(interval)) == 0) ? 0 : 1) != 0);
+                    bool check_again = (Convert.ToInt32(connect_timeout) % Convert.ToInt32(interval)) != 0;
                     if (check_again == false)
                     {
                         ping_times = Convert.ToInt32(connect_timeout) / Convert.ToInt32(interval);
