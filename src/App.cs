@@ -441,8 +441,8 @@ namespace FirmwareDownloader {
             if (args[1] == "device") {
                 window.CMD_scandevice();
                 Console.WriteLine("    Device scan done");
-                // Only the first 15 entries of CMD_device are listed, and empty slots are skipped.
-                for (int index = 0; index < 15; index++) {
+                // Empty slots of CMD_device are skipped.
+                for (int index = 0; index < window.CMD_device.Length; index++) {
                     if (window.CMD_device[index] != null) {
                         Console.WriteLine("    Available device port:    {0}", window.CMD_device[index]);
                     }
